@@ -85,6 +85,7 @@ namespace TenantEviction
         }
         private static readonly List<PendingMoveOut> Pending = new List<PendingMoveOut>();
         private static readonly HashSet<string> skippedLogged = new HashSet<string>();
+        private static string StorePath => TenantEvictionPlugin.StorePath;
 
         /// <summary>
         /// Il2CppInterop creates the component through this pointer constructor.
