@@ -97,8 +97,10 @@ namespace Example
                 case "show" when address != null:
                     Show(address);
                     return;
-                case "go":
                 case "wait":
+                    Console.WriteLine("Not a time: " + rest);
+                    return;
+                case "go":
                 case "buy":
                 case "show":
                     Console.WriteLine("Unknown name: " + rest);

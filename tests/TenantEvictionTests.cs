@@ -60,6 +60,7 @@ public class TenantEvictionTests
         Do("go flat", "press alt+y", "go empty flat", "press alt+y");
         Assert.Contains("Evicted 2 tenant(s) from Flat. Could not list it for sale.", Output);
         Assert.Equal(new Human[] { city.Player }, city.Find("Flat").inhabitants);
+        Assert.Contains("Already for sale: Empty flat", Output);
         Assert.Contains("Empty flat is already empty and for sale", Output);
         Assert.Equal("4417|Empty flat|0.04", File.ReadAllText(Store).Trim());
     }
@@ -72,11 +73,13 @@ public class TenantEvictionTests
         city.Item("Letter", flat, null).reciever = city.Tenants[1];
         city.Item("AddressBook", flat, city.Tenants[0]);
         city.Item("Ring", flat, city.Tenants[0]);
-        city.Item("Drawing", flat, city.Tenants[0]);
+        city.Item("StringLights", flat, city.Tenants[0]);
         city.Item("Book", flat, city.Tenants[0], true);
         city.Item("Wallet", city.Find("Shop"), city.Tenants[0]);
+        city.Item("Keys", flat, city.Tenants[0]).inInventory = city.Tenants[0];
         Do("go flat", "press alt+y");
-        Assert.Equal(new[] { "Bed", "Bed", "Calendar", "Envelope", "Drawing", "Book" }, Lying(city, "Flat"));
+        Assert.Contains(city.Data.interactableDirectory, it => it.name == "Keys");
+        Assert.Equal(new[] { "Bed", "Bed", "Calendar", "Envelope", "StringLights", "Book" }, Lying(city, "Flat"));
         Assert.Same(city.Tenants[1], city.Data.interactableDirectory.Single(it => it.name == "Note").inInventory);
         Assert.Equal(new[] { "Wallet" }, Lying(city, "Shop"));
     }
@@ -180,10 +183,9 @@ public class TenantEvictionTests
         city.Murder.OnStartGame();
         Assert.True(city.Landlord.isHomeless && city.Landlord.home == null && city.Landlord.keyring.Count == 0);
         Assert.Null(city.Tenants[0].residence);
-        flat.inhabitants.Add(city.Landlord);
         city.Data.residenceDirectory.Clear();
         city.Murder.OnStartGame();
-        Assert.Contains(city.Landlord, flat.inhabitants);
+        Assert.Contains("residenceDirectory empty at hook, skipping", Output);
     }
 
     [Fact]
