@@ -39,7 +39,8 @@ namespace Example
             Floor = Make<NewFloor>("Ground floor");
             apartment = Make<ResidencePreset>("Apartment");
 
-            NewAddress home = Address("Home", true), flat = Address("Flat", true), hotel = Address("Hotel room", true);
+            NewAddress home = Address("Home", true), flat = Address("Flat", true);
+            Address("Hotel room", true);
             Address("Empty flat", true);
             NewAddress shop = Address("Shop", false);
             Place(Make<NewGameLocation>("Street"));
@@ -79,6 +80,10 @@ namespace Example
         }
 
         public NewAddress Find(string name) => Floor.addresses.FirstOrDefault(a => a.name.ToLowerInvariant() == name.ToLowerInvariant());
+
+        // The items lying at the address, not in anyone's inventory.
+        public IEnumerable<Interactable> LyingAt(NewAddress address) =>
+            Data.interactableDirectory.Where(it => it.inInventory == null && it.node?.gameLocation == address);
 
         // An item lying at an address, in the city's directory.
         public Interactable Item(string preset, NewAddress at, Human belongsTo, bool readable = false)

@@ -117,8 +117,7 @@ namespace Example
             Console.WriteLine($"{address.name}: {(City.Gameplay.forSale.Contains(address) ? "for sale" : "not for sale")}");
             Console.WriteLine("  inhabitants: " + Names(address.inhabitants));
             Console.WriteLine("  owners: " + Names(address.owners));
-            Console.WriteLine("  items: " + Names(City.Data.interactableDirectory
-                .Where(it => it.inInventory == null && it.node?.gameLocation == address).Select(it => it.preset)));
+            Console.WriteLine("  items: " + Names(City.LyingAt(address).Select(it => it.preset)));
             foreach (Citizen c in City.Lived[address])
                 Console.WriteLine($"  {c.name}: home {c.home?.name ?? "-"}, residence {c.residence?.address.name ?? "-"}, " +
                     $"bed {(c.sleepPosition != null ? "yes" : "-")}, keys {Names(c.keyring)}, " +

@@ -48,6 +48,5 @@ static class Game
     }
 
     // The names of the items lying at the address.
-    public static string[] Lying(City city, string address) => city.Data.interactableDirectory
-        .Where(it => it.inInventory == null && it.node.gameLocation == city.Find(address)).Select(it => it.name).ToArray();
+    public static string[] Lying(City city, string address) => city.LyingAt(city.Find(address)).Select(it => it.name).ToArray();
 }
