@@ -125,6 +125,13 @@ namespace TenantEviction
                 Notify("You can't evict yourself from your own home");
                 return;
             }
+            // A flat the player owns is refused too, as the post-load pass never lists one.
+            if (PlayerOwns(_player, target))
+            {
+                L("Refused: the player owns the target (" + target.name + ")");
+                Notify("You can't evict anyone from an apartment you own");
+                return;
+            }
             // An address used as the player's hotel room is refused like a home.
             var room = Toolbox.Instance?.GetHotelRoom(_player);
             if (room != null && room.GetAddress() == target)
