@@ -543,9 +543,9 @@ namespace TenantEviction
                 for (int i = storeContent.Count - 1; i >= 0; i--)
                 {
                     // The city key runs up to the first bar. The name and time follow it.
-                    int bi = storeContent[i].IndexOf('|');
-                    if (bi < 0 || storeContent[i].Substring(0, bi) != city) continue;
-                    var entry = Split(storeContent[i].Substring(bi + 1));
+                    int bar = storeContent[i].IndexOf('|');
+                    if (bar < 0 || storeContent[i].Substring(0, bar) != city) continue;
+                    var entry = Split(storeContent[i].Substring(bar + 1));
                     if (entry.name != addressName) continue;
                     // The earlier time is kept. For example, an entry stored at 100 and evicted
                     // again at 250 stays at 100, so a save made at 150 still treats the flat as
